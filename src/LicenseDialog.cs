@@ -275,7 +275,7 @@ namespace VHDBuilder
 
             // Every status other than Valid falls through to "Activation Required", and the input
             // controls keep their default enabled state.
-            if (status == LicenseStatus.Valid)
+            if (status == LicenseManager.LicenseStatus.Valid)
             {
                 lblLicenseStatus.Text = "✓ Licensed";
                 lblLicenseStatus.ForeColor = Color.Green;

@@ -1,0 +1,8 @@
+namespace VHDBuilder;
+
+/// <summary>
+/// Metadata of a backup, carried by BackupComboItem
+/// </summary>
+class BackupMetadata
+{
+}
