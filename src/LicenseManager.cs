@@ -18,6 +18,9 @@ namespace VHDBuilder
     {
         private const string LICENSE_SERVER_URL = "https://license.example/api.php";
 
+        // The environment variable VHDB_LICENSE_SERVER_URL, when set, points requests at another server
+        private static string LicenseServerUrl => Environment.GetEnvironmentVariable("VHDB_LICENSE_SERVER_URL") ?? LICENSE_SERVER_URL;
+
         // Local license storage path
         private static readonly string LicenseFilePath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
@@ -175,7 +178,7 @@ namespace VHDBuilder
                     "application/json"
                 );
 
-                var response = await _httpClient.PostAsync(LICENSE_SERVER_URL, content);
+                var response = await _httpClient.PostAsync(LicenseServerUrl, content);
                 var responseString = await response.Content.ReadAsStringAsync();
                 // The HTTP status code is not checked, so the body alone decides the outcome. A
                 // non-JSON body throws here and ends in the general catch as "Activation error".
@@ -245,7 +248,7 @@ namespace VHDBuilder
                     "application/json"
                 );
 
-                var response = await _httpClient.PostAsync(LICENSE_SERVER_URL, content);
+                var response = await _httpClient.PostAsync(LicenseServerUrl, content);
                 var responseString = await response.Content.ReadAsStringAsync();
                 var jsonResponse = JObject.Parse(responseString);
 
@@ -292,7 +295,7 @@ namespace VHDBuilder
                     "application/json"
                 );
 
-                var response = await _httpClient.PostAsync(LICENSE_SERVER_URL, content);
+                var response = await _httpClient.PostAsync(LicenseServerUrl, content);
                 var responseString = await response.Content.ReadAsStringAsync();
                 var jsonResponse = JObject.Parse(responseString);
 

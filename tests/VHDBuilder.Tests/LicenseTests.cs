@@ -1,8 +1,12 @@
+using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using VHDBuilder;
+using VHDBuilder.Stubs;
 using Xunit;
 
 // The licence file is one file for the whole machine, so the tests take turns
@@ -41,6 +45,64 @@ namespace VHDBuilder.Tests
             Assert.False(LicenseManager.ValidateLicenseKeyFormat("VHDX-AB12-CD34-EF56-GH78"));
             Assert.False(LicenseManager.ValidateLicenseKeyFormat("VHDB-AB12-CD3-EF56-GH78"));
             Assert.False(LicenseManager.ValidateLicenseKeyFormat(""));
+        }
+    }
+
+    public class LicenseServerTests
+    {
+        private const string Key = "VHDB-AB12-CD34-EF56-GH78";
+
+        private static int FreeLoopbackPort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        [Fact]
+        public async Task ActivationShowsTheServersRefusalOrTheNetworkErrorAndStoresNothing()
+        {
+            int port = FreeLoopbackPort();
+            Environment.SetEnvironmentVariable("VHDB_LICENSE_SERVER_URL", $"http://127.0.0.1:{port}/api.php");
+            try
+            {
+                var (success, message) = await LicenseManager.ActivateLicenseAsync(Key, "it@acme.example", "Acme");
+                Assert.False(success);
+                Assert.StartsWith("Network error", message);
+
+                using (new LicenseServer(port))
+                {
+                    (success, message) = await LicenseManager.ActivateLicenseAsync(Key, "it@acme.example", "Acme");
+                }
+                Assert.False(success);
+                Assert.Equal(LicenseServer.ActivationRefused, message);
+                Assert.False(File.Exists(LicenseManagerTests.LicenseFilePath));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("VHDB_LICENSE_SERVER_URL", null);
+            }
+        }
+
+        [Fact]
+        public async Task DeactivationNeedsALicenceFileAndRemovesAnUnreadableOne()
+        {
+            Assert.Equal((false, "No license found to deactivate"), await LicenseManager.DeactivateLicenseAsync());
+
+            Directory.CreateDirectory(Path.GetDirectoryName(LicenseManagerTests.LicenseFilePath));
+            File.WriteAllText(LicenseManagerTests.LicenseFilePath, "not an encrypted licence");
+            var (success, message) = await LicenseManager.DeactivateLicenseAsync();
+            Assert.True(success);
+            Assert.StartsWith("License removed locally", message);
+            Assert.False(File.Exists(LicenseManagerTests.LicenseFilePath));
+        }
+
+        [Fact]
+        public void LicenceInfoWithoutALicenceAsksForActivation()
+        {
+            Assert.StartsWith("Unlicensed - Activation Required", LicenseManager.GetLicenseInfo());
         }
     }
 
