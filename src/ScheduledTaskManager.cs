@@ -50,16 +50,8 @@ namespace VHDBuilder
             {
                 using (TaskService ts = new TaskService())
                 {
-                    TaskFolder folder;
-                    try
-                    {
-                        folder = ts.GetFolder(TaskFolderPath);
-                    }
-                    catch
-                    {
-                        // Folder doesn't exist, create it
-                        folder = ts.RootFolder.CreateFolder(TaskFolderPath);
-                    }
+                    // GetFolder gives null while the folder doesn't exist; create it then
+                    TaskFolder folder = ts.GetFolder(TaskFolderPath) ?? ts.RootFolder.CreateFolder(TaskFolderPath);
 
                     // Delete existing task if it exists
                     try
