@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Windows.Forms;
 using Microsoft.Win32.TaskScheduler;
 using VHDBuilder;
 using Xunit;
@@ -97,4 +98,16 @@ namespace VHDBuilder.Tests
         }
     }
 
+    public class BackupComboItemTests
+    {
+        [Fact]
+        public void AListShowsABackupByItsText()
+        {
+            using (var list = new ComboBox())
+            {
+                Assert.Equal("Acme - Full - 2026-12-13", list.GetItemText(new BackupComboItem { DisplayText = "Acme - Full - 2026-12-13" }));
+                Assert.Equal("", list.GetItemText(new BackupComboItem()));
+            }
+        }
+    }
 }
