@@ -66,37 +66,34 @@ namespace Microsoft.Win32.TaskScheduler
             }
         }
 
-        public TaskCollection GetTasks() => new TaskCollection(tasks.Values.ToList());
+        public TaskCollection GetTasks() => new TaskCollection(new Dictionary<string, Task>(tasks, tasks.Comparer));
 
         public Task RegisterTaskDefinition(string path, TaskDefinition definition, TaskCreation createType,
             string userId, string password, TaskLogonType logonType)
         {
-            return tasks[path] = new Task(path, definition);
+            return tasks[path] = new Task(definition);
         }
     }
 
     public class TaskCollection
     {
-        private readonly List<Task> tasks;
+        private readonly Dictionary<string, Task> tasks;
 
-        internal TaskCollection(List<Task> tasks)
+        internal TaskCollection(Dictionary<string, Task> tasks)
         {
             this.tasks = tasks;
         }
 
         // Null for a name that is not there
-        public Task this[string name] => tasks.FirstOrDefault(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase));
+        public Task this[string name] => tasks.TryGetValue(name, out Task task) ? task : null;
     }
 
     public class Task
     {
-        internal Task(string name, TaskDefinition definition)
+        internal Task(TaskDefinition definition)
         {
-            Name = name;
             Definition = definition;
         }
-
-        public string Name { get; }
 
         public TaskDefinition Definition { get; }
 
