@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Microsoft.Win32.TaskScheduler;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace VHDBuilder
 {
@@ -348,10 +349,12 @@ namespace VHDBuilder
 
             // Escape quotes so the client name stays a single argument
             string quotedClientName = task.ClientName.Replace("\"", "\\\"");
+            // Trailing backslashes are doubled so they don't escape the closing quote: C:\ goes out as "C:\\"
+            string quotedSourceDrive = Regex.Replace(task.SourceDrive ?? "", @"\\+$", "$0$0");
 
             // Only source, output, client and parent path are quoted; Format and BackupType are
             // expected to contain no spaces.
-            var args = $"-s \"{task.SourceDrive}\" -o \"{fullOutputPath}\" -c \"{quotedClientName}\" -f {task.Format} -t {task.BackupType}";
+            var args = $"-s \"{quotedSourceDrive}\" -o \"{fullOutputPath}\" -c \"{quotedClientName}\" -f {task.Format} -t {task.BackupType}";
 
             if (task.UseVSS) args += " --vss";
             if (task.Verify) args += " --verify";

@@ -43,8 +43,9 @@ namespace VHDBuilder.Tests
             job.UseVSS = job.Verify = false;
             job.Bootable = true;
             job.ParentVhdPath = null;
+            job.SourceDrive = @"C:\";
             Assert.True(WindowsTaskSchedulerHelper.CreateWindowsTask(job));
-            Assert.Matches(@"_\d{6}\.iso"" -c ""Acme/West"" -f ISO -t Incremental --bootable$", ((ExecAction)Registered(job.TaskName).Actions.Single()).Arguments);
+            Assert.Matches(@"^-s ""C:\\\\"" -o .*_\d{6}\.iso"" -c ""Acme/West"" -f ISO -t Incremental --bootable$", ((ExecAction)Registered(job.TaskName).Actions.Single()).Arguments);
         }
 
         [Fact]
