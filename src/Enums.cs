@@ -1,12 +1,3 @@
-using System.Threading.Tasks;
-using Newtonsoft.Json;
-using System.Security.Cryptography;
-using System.Net.Http;
-using System.Net.Mail;
-using Microsoft.Win32.TaskScheduler;
-using Microsoft.Win32;
-using System.Management;
-
 namespace VHDBuilder
 {
     // Enums

@@ -1,5 +1,4 @@
 using System;
-using System.Threading.Tasks;
 using Microsoft.Win32.TaskScheduler;
 using System.IO;
 using System.Text.RegularExpressions;
